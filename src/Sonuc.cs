@@ -1,0 +1,21 @@
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Web.Script.Serialization;
+
+namespace NormeTo
+{
+    /// <summary>
+    /// An unset Sonuc defaults to Hazir, the zero-valued first member.
+    /// </summary>
+    public enum Sonuc
+    {
+        Hazir,
+        Guncellendi,
+        OyunAcik,
+        Cevrimdisi,
+        ImzaHatasi,
+        Hata,
+        LauncherYenilendi,
+        Iptal
+    }
+}
