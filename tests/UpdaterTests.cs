@@ -138,6 +138,30 @@ namespace NormeTo.Tests
         }
 
         [Fact]
+        public void OyunAcikkenIndirmeYapilmaz()
+        {
+            // The running test host stands for the game.
+            string exe = System.Diagnostics.Process.GetCurrentProcess().ProcessName + ".exe";
+            File.WriteAllBytes(Oyun(exe), Duz);
+            byte[] m = Encoding.UTF8.GetBytes(Json.Yaz(new Dictionary<string, object> {
+                { "surum", 1 }, { "oyun_exe", exe }, { "dosyalar", new[] { Dosya("veri.eix", Buyuk, false) } } }));
+
+            Assert.Equal(Sonuc.OyunAcik, Guncelleyici().Uygula(m, false, true, CancellationToken.None));
+            Assert.Empty(sunucu.Istenen);
+        }
+
+        [Fact]
+        public void OyunBiletleVeOyunKlasorundeBaslar()
+        {
+            string betik = Oyun("oyun.sh"), cikti = Oyun("cikti.txt");
+            File.WriteAllText(betik, "#!/bin/sh\necho \"$1 $(pwd)\" > cikti.txt\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + betik).WaitForExit();
+
+            using (var p = Updater.OyunuBaslat(betik, oyun, false, "bilet_123")) p.WaitForExit();
+            Assert.Equal("bilet_123 " + oyun, File.ReadAllText(cikti).Trim());
+        }
+
+        [Fact]
         public void CalistirSunucuyaUlasamazsaCevrimdisiHttpHatasindaHataDoner()
         {
             var olu = new Updater(oyun, "http://127.0.0.1:" + YamaSunucu.BosPort());
