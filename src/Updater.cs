@@ -106,7 +106,7 @@ namespace NormeTo
                 Logla("launcher v" + m.LauncherSurum + " indiriliyor");
                 Interlocked.Exchange(ref Toplam, m.Launcher.IndirmeBoyutu);
                 string yeni = Indir(m.Launcher, iptal);
-                if (yeni == null) { SonHata = m.Launcher.Yol + " doğrulanamadı."; Logla("hata: " + SonHata); return Sonuc.Hata; }
+                if (yeni == null) return Sonuc.Hata;
                 // Çalışan exe silinemez ama taşınabilir; .eski bir sonraki açılışta silinir.
                 File.Delete(KendiExe + ".eski");
                 File.Move(KendiExe, KendiExe + ".eski");
@@ -147,7 +147,7 @@ namespace NormeTo
             {
                 string yeni = Indir(d, iptal);
                 // The game file is replaced only by a copy that matched the manifest.
-                if (yeni == null) { SonHata = d.Yol + " doğrulanamadı."; Logla("hata: " + SonHata); return Sonuc.Hata; }
+                if (yeni == null) return Sonuc.Hata;
                 Directory.CreateDirectory(Path.GetDirectoryName(d.TamYol));
                 File.Delete(d.TamYol);
                 File.Move(yeni, d.TamYol);
@@ -216,7 +216,7 @@ namespace NormeTo
 
         /// <summary>
         /// Fetches a file into .wipe-yama and unpacks it. Returns the checked copy's path, or null
-        /// when it does not match the manifest.
+        /// with SonHata naming the file when it does not match the manifest.
         /// </summary>
         private string Indir(ManifestDosya d, CancellationToken iptal)
         {
@@ -234,7 +234,8 @@ namespace NormeTo
             }
             else acik = ham;
             if (Uygun(acik, d, true, false)) return acik;
-            Logla(d.Yol + ": boyut ya da sha256 tutmadi");
+            SonHata = d.Yol + " doğrulanamadı.";
+            Logla("hata: " + d.Yol + ": boyut ya da sha256 tutmadi");
             return null;
         }
 
