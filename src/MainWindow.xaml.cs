@@ -413,6 +413,7 @@ namespace NormeTo
                     if (cevap != MessageBoxResult.Yes)
                     {
                         Durum("Oyun başlatılmadı.", "Yönetici izni gerekiyordu; vazgeçildi.", uyari: true);
+                        OynaDurumu("OYNA", "\uE768", true);
                         return;
                     }
                     p = Updater.OyunuBaslat(exe, guncelleyici.OyunKok, true, bilet);
@@ -426,11 +427,13 @@ namespace NormeTo
             catch (System.ComponentModel.Win32Exception en) when (en.NativeErrorCode == 1223)
             {
                 Durum("Oyun başlatılmadı.", "Windows onay penceresinde izin verilmedi.", uyari: true);
+                OynaDurumu("OYNA", "\uE768", true);
             }
             catch (Exception ex)
             {
                 App.Log("oyun baslatilamadi: " + ex.Message);
                 Durum("Oyun başlatılamadı.", ex.Message, uyari: true);
+                OynaDurumu("OYNA", "\uE768", true);
             }
         }
 
