@@ -83,7 +83,7 @@ namespace NormeTo
                     // end is what stops the read loop.
                     string istek = "POST " + u.PathAndQuery + " HTTP/1.0\r\n"
                         + "Host: " + u.Host + "\r\n"
-                        + "User-Agent: ObvaNia-Launcher/" + 4.ToString() + "\r\n"
+                        + "User-Agent: ObvaNia-Launcher/" + 4 + "\r\n"
                         + "Accept: application/json\r\n"
                         + "X-NormeTo: 1\r\n"
                         + "Content-Length: 0\r\n"

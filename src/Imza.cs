@@ -1,6 +1,5 @@
 using System;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 
 // Yama deposunun imza doğrulaması: açık anahtar programın içine gömülüdür.
 namespace NormeTo

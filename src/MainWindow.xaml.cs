@@ -329,7 +329,7 @@ namespace NormeTo
             // A null result opens nothing.
             url = Haberler.GuvenliLink(url);
             if (url == null) return;
-            try { Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true }); }
+            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
             catch (Exception ex) { App.Log("link: " + ex.Message); }
         }
 
@@ -557,11 +557,11 @@ namespace NormeTo
             // the transparent margin and shadow.
             UpdateLayout();
             const double S = 1;
-            var bmp = new RenderTargetBitmap((int)(ActualWidth * S), (int)(ActualHeight * S), 96 * S, 96 * S, System.Windows.Media.PixelFormats.Pbgra32);
+            var bmp = new RenderTargetBitmap((int)(ActualWidth * S), (int)(ActualHeight * S), 96 * S, 96 * S, PixelFormats.Pbgra32);
             bmp.Render(this);
             var enc = new PngBitmapEncoder();
             enc.Frames.Add(BitmapFrame.Create(bmp));
-            using (var f = System.IO.File.Create(yol))
+            using (var f = File.Create(yol))
                 enc.Save(f);
         }
     }

@@ -86,7 +86,7 @@ namespace NormeTo
             {
                 // A null separator array splits on whitespace. The third token is the language
                 // code, and with fewer than three tokens DilKodu stays unchanged.
-                string[] p = File.ReadAllText(Locale, Encoding.ASCII).Split(null as char[] ?? new char[0], StringSplitOptions.RemoveEmptyEntries);
+                string[] p = File.ReadAllText(Locale, Encoding.ASCII).Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                 if (p.Length >= 3) DilKodu = p[2];
             }
         }
@@ -104,7 +104,7 @@ namespace NormeTo
             {
                 foreach (string satir in File.ReadAllLines(liste, Encoding.ASCII))
                 {
-                    string[] p = satir.Split(null as char[] ?? new char[0], StringSplitOptions.RemoveEmptyEntries);
+                    string[] p = satir.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                     // A line is kept only if its code is 2-3 lowercase letters and its code page
                     // is 3-5 digits. The display name is fixed for tr and en, and otherwise comes
                     // from the first token.
@@ -163,7 +163,7 @@ namespace NormeTo
                 string cp = "10002";
                 if (File.Exists(Locale))
                 {
-                    string[] p = File.ReadAllText(Locale, Encoding.ASCII).Split(null as char[] ?? new char[0], StringSplitOptions.RemoveEmptyEntries);
+                    string[] p = File.ReadAllText(Locale, Encoding.ASCII).Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                     // The first token is kept only if it is 1-6 digits. Otherwise the default is
                     // used.
                     if (p.Length >= 1 && Regex.IsMatch(p[0], @"^[0-9]{1,6}$")) cp = p[0];
