@@ -85,20 +85,19 @@ namespace NormeTo
             {
                 try
                 {
-                    string hata2;
-                    string bilet2 = Bilet.Al(out hata2);
-                    if (bilet2 == null) Log("TEST-OYNA: bilet alinamadi: " + hata2);
-                    string tekilAdres2 = Path.Combine(Path.GetFullPath(yol), "Metin2Release.exe");
-                    var p2 = Updater.OyunuBaslat(tekilAdres2, Path.GetFullPath(yol), false, bilet2 ?? "yok");
-                    Log("TEST-OYNA: basladi pid=" + p2.Id);
+                    string hata;
+                    string bilet = Bilet.Al(out hata);
+                    if (bilet == null) Log("TEST-OYNA: bilet alinamadi: " + hata);
+                    string exe = Path.Combine(Path.GetFullPath(yol), "Metin2Release.exe");
+                    var p = Updater.OyunuBaslat(exe, Path.GetFullPath(yol), false, bilet ?? "yok");
+                    Log("TEST-OYNA: basladi pid=" + p.Id);
                     Shutdown(0);
                 }
                 catch (Win32Exception x) { Log($"TEST-OYNA: hata {x.NativeErrorCode} {x.Message}"); Shutdown(1); }
                 return;
             }
 
-            bool yeni;
-            tekOrnek = new Mutex(false, @"Local\ObvaNiaLauncher", out yeni);
+            tekOrnek = new Mutex(false, @"Local\ObvaNiaLauncher", out _);
             bool sahip;
             // After a self-update the old copy may still be exiting, so wait up to 15 s; otherwise
             // give up at once.
@@ -115,10 +114,10 @@ namespace NormeTo
             if (Bayrak("--test-guncelle"))
             {
                 var up = new Updater(yol, url) { Log = Log };
-                var k = up.Calistir(Bayrak("--onar"), !guncellendi, CancellationToken.None);
-                Log($"SONUC: {k}" + (up.SonHata != null ? $" ({up.SonHata})" : ""));
-                if (k == Sonuc.LauncherYenilendi) YenidenBaslat(up.KendiExe);
-                else Shutdown(k == Sonuc.Hazir || k == Sonuc.Guncellendi ? 0 : 1);
+                var sonuc = up.Calistir(Bayrak("--onar"), !guncellendi, CancellationToken.None);
+                Log($"SONUC: {sonuc}" + (up.SonHata != null ? $" ({up.SonHata})" : ""));
+                if (sonuc == Sonuc.LauncherYenilendi) YenidenBaslat(up.KendiExe);
+                else Shutdown(sonuc == Sonuc.Hazir || sonuc == Sonuc.Guncellendi ? 0 : 1);
                 return;
             }
 

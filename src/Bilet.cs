@@ -100,11 +100,11 @@ namespace NormeTo
                         if (bas < 0) throw new IOException("geçersiz yanıt");
                         string durum = ham.Substring(0, ham.IndexOf("\r\n", StringComparison.Ordinal));
                         string govde = ham.Substring(bas + 4);
-                        string[] satir = durum.Split(' ');
+                        string[] parcalar = durum.Split(' ');
                         int kod = 0;
                         // If the status line does not parse, kod stays 0 and the response is
                         // treated as a refusal.
-                        if (satir.Length > 1) int.TryParse(satir[1], out kod);
+                        if (parcalar.Length > 1) int.TryParse(parcalar[1], out kod);
                         Dictionary<string, object> j = null;
                         try { j = Json.Coz(govde); } catch (Exception) { j = null; }
                         if (kod == 200 && j != null)

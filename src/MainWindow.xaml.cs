@@ -403,7 +403,7 @@ namespace NormeTo
                 {
                     p = Updater.OyunuBaslat(exe, guncelleyici.OyunKok, false, bilet);
                 }
-                catch (System.ComponentModel.Win32Exception yonetici) when (yonetici.NativeErrorCode == 740)
+                catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 740)
                 {
                     App.Log("oyun: yukseltme gerekli (740), kullaniciya soruluyor");
                     var cevap = MessageBox.Show(this,
@@ -424,7 +424,7 @@ namespace NormeTo
                 await Task.Delay(1500);
                 Close();
             }
-            catch (System.ComponentModel.Win32Exception en) when (en.NativeErrorCode == 1223)
+            catch (System.ComponentModel.Win32Exception ex) when (ex.NativeErrorCode == 1223)
             {
                 Durum("Oyun başlatılmadı.", "Windows onay penceresinde izin verilmedi.", uyari: true);
                 OynaDurumu("OYNA", "\uE768", true);
